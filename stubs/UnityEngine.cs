@@ -40,6 +40,10 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => o != null;
 
+        /// <summary>The components of type T on active objects in the scene.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            Engine.Scene.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
+
         /// <summary>
         /// Copies the hierarchy with its components' serialized fields; references into the copied hierarchy point at
         /// the copies. The copy is active (a prefab is kept inactive here, standing for an asset outside the scene), so

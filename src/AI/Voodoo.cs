@@ -557,9 +557,9 @@ internal class Voodoo : MonoBehaviour
             _stateImpulse = false;
 
             if (GameManager.Multiplayer())
-                _photonView.RPC(nameof(AttackImpulseRPC), RpcTarget.All);
+                _photonView.RPC(nameof(UnderAttackImpulseRPC), RpcTarget.All);
             else
-                AttackImpulseRPC();
+                UnderAttackImpulseRPC();
         }
         else
         {

@@ -66,10 +66,10 @@ public class EnemyRigidbody : MonoBehaviour
 
     public Rigidbody rb => GetComponent<Rigidbody>();
 
-    /// <summary>Counts the time the body has stood still.</summary>
+    /// <summary>Counts the time the body has stood still (moved slower than 0.1 per second).</summary>
     private void Update()
     {
-        notMovingTimer = Vector3.Distance(transform.position, lastPosition) < 0.01f ? notMovingTimer + Time.deltaTime : 0f;
+        notMovingTimer = Vector3.Distance(transform.position, lastPosition) < 0.1f * Time.deltaTime ? notMovingTimer + Time.deltaTime : 0f;
         lastPosition = transform.position;
     }
 }

@@ -670,7 +670,7 @@ namespace UnityEngine
         private string[] assetNames;
 
         public static AssetBundle LoadFromFile(string path) => File.Exists(path)
-            ? new AssetBundle { name = Path.GetFileName(path), assetNames = File.ReadAllLines(path).Select(l => l.Trim()).ToArray() }
+            ? new AssetBundle { assetNames = File.ReadAllLines(path).Select(l => l.Trim()).ToArray() }
             : null;
 
         /// <summary>A blank asset of that name, or null for a name the bundle does not list.</summary>

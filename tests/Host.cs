@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using Photon.Pun;
 using UnityEngine;
@@ -111,6 +112,25 @@ internal static class Host
             Engine.Step(Frame);
         }
         throw new Xunit.Sdk.XunitException($"not reached in {maxSeconds} s");
+    }
+
+    /// <summary>Runs the action and returns what it logged to the console.</summary>
+    public static string Logged(Action action)
+    {
+        var (output, error) = (Console.Out, Console.Error);
+        var log = new StringWriter();
+        Console.SetOut(log);
+        Console.SetError(log);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(output);
+            Console.SetError(error);
+        }
+        return log.ToString();
     }
 
     /// <summary>Sets a serialized field, as the prefab's data does.</summary>

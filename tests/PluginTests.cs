@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using REPOLib.Modules;
@@ -19,21 +18,8 @@ public class PluginTests
     /// <summary>Loads the plug-in as BepInEx does and returns what it logged.</summary>
     private static string Load()
     {
-        var (output, error) = (Console.Out, Console.Error);
-        var log = new StringWriter();
-        Console.SetOut(log);
-        Console.SetError(log);
         Enemies.RegisteredEnemies.Clear();
-        try
-        {
-            new GameObject("ZenmeTia").AddComponent<global::ZenmeTia.ZenmeTia>();
-        }
-        finally
-        {
-            Console.SetOut(output);
-            Console.SetError(error);
-        }
-        return log.ToString();
+        return Host.Logged(() => new GameObject("ZenmeTia").AddComponent<global::ZenmeTia.ZenmeTia>());
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Photon.Pun;
 using REPOLib.Modules;
@@ -279,19 +277,9 @@ public class VoodooTests
     {
         NewLevel();
         Player("Local", new Vector3(10, 0, 0), local: true);
-        var error = Console.Error;
-        var log = new StringWriter();
-        Console.SetError(log);
-        try
-        {
-            SpawnVoodoo();
-        }
-        finally
-        {
-            Console.SetError(error);
-        }
+        var log = Logged(() => SpawnVoodoo());
 
-        Assert.Contains("doll valuable not found", log.ToString());
+        Assert.Contains("doll valuable not found", log);
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<VoodooKiller>());
     }
 

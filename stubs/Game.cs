@@ -151,9 +151,9 @@ public static class SemiFunc
     /// <summary>A random level point between the two distances, or null.</summary>
     public static LevelPoint LevelPointGet(Vector3 position, float minDistance, float maxDistance)
     {
-        var points = LevelGenerator.Instance.LevelPoints.Where(p =>
-            Vector3.Distance(p.transform.position, position) >= minDistance &&
-            Vector3.Distance(p.transform.position, position) <= maxDistance).ToList();
+        var points = LevelGenerator.Instance.LevelPoints
+            .Where(p => Vector3.Distance(p.transform.position, position) is var distance && distance >= minDistance && distance <= maxDistance)
+            .ToList();
         return points.Count == 0 ? null : points[UnityEngine.Random.Range(0, points.Count)];
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for the host game's own types (global namespace). The host game is not rebuilt: these are the parts the
 // plug-in's code reaches, each doing its small real work (level points chosen by distance, the spring turning toward
-// its target, health falling, a stun running out) or keeping its last values in fields where the host would only show
-// an effect. The managers' instances are plain objects the host (a test) may replace.
+// its target, health falling, a stun running out and holding the agent, the vignette override running out) or keeping
+// its last values in fields where the host would only show an effect. The managers' instances are plain objects the host
+// (a test) may replace; PostProcessing's is a scene object, so the frame step runs it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -87,7 +88,7 @@ public class EnemyHealth : MonoBehaviour
     public int healthCurrent;
 }
 
-/// <summary>Set(time) stuns the enemy; the stun runs out after that time.</summary>
+/// <summary>Set(time) stuns the enemy; the stun runs out after that time. While it is active, the agent stands.</summary>
 public class EnemyStateStunned : MonoBehaviour
 {
     public bool active;
@@ -104,11 +105,9 @@ public class EnemyStateStunned : MonoBehaviour
 
     private void Update()
     {
-        if (stunTimer <= 0)
-            return;
-        stunTimer -= Time.deltaTime;
-        if (stunTimer <= 0)
+        if (stunTimer > 0 && (stunTimer -= Time.deltaTime) <= 0)
             Set(0);
+        enemy.NavMeshAgent.Agent.isStopped = active;
     }
 }
 
@@ -283,9 +282,10 @@ public class CameraZoom
         zoomOverride = zoom;
 }
 
-public class PostProcessing
+/// <summary>The frame counts the vignette override's timer down, and frees the override when it runs out.</summary>
+public class PostProcessing : MonoBehaviour
 {
-    public static PostProcessing Instance = new();
+    public static PostProcessing Instance;
     public bool vignetteOverrideActive;
     public GameObject vignetteOverrideObject;
     public float vignetteOverrideTimer;
@@ -294,6 +294,12 @@ public class PostProcessing
     public Color vignetteOverrideColor;
     public float vignetteOverrideIntensity;
     public float vignetteOverrideSmoothness;
+
+    private void Update()
+    {
+        if (vignetteOverrideActive && (vignetteOverrideTimer -= Time.deltaTime) <= 0)
+            vignetteOverrideActive = false;
+    }
 }
 
 [Serializable]

@@ -190,26 +190,37 @@ namespace UnityEngine
 
         internal void CopySerializedFields(Component source, Dictionary<Object, Object> map)
         {
-            object Remap(object value) => value is Object o && map.TryGetValue(o, out var copy) ? copy : value;
-
             foreach (var field in SerializedFields(GetType()))
+                field.SetValue(this, CopyValue(field.GetValue(source), map));
+        }
+
+        /// <summary>
+        /// A reference into the copied hierarchy becomes the copy's, another Object stays; arrays, lists and
+        /// [Serializable] plain classes are copied by value, so the copy owns them.
+        /// </summary>
+        private static object CopyValue(object value, Dictionary<Object, Object> map)
+        {
+            switch (value)
             {
-                var value = field.GetValue(source);
-                if (value is Array array)
-                {
-                    var copy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
+                case Object o:
+                    return map.TryGetValue(o, out var mapped) ? mapped : o;
+                case Array array:
+                    var arrayCopy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
                     for (var i = 0; i < array.Length; i++)
-                        copy.SetValue(Remap(array.GetValue(i)), i);
-                    value = copy;
-                }
-                else if (value is IList list && value.GetType().IsGenericType)
-                {
-                    var copy = (IList)Activator.CreateInstance(value.GetType());
+                        arrayCopy.SetValue(CopyValue(array.GetValue(i), map), i);
+                    return arrayCopy;
+                case IList list when value.GetType().IsGenericType:
+                    var listCopy = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list)
-                        copy.Add(Remap(item));
-                    value = copy;
-                }
-                field.SetValue(this, Remap(value));
+                        listCopy.Add(CopyValue(item, map));
+                    return listCopy;
+                case not null when value.GetType() is { IsClass: true, IsSerializable: true } type && type != typeof(string):
+                    var plainCopy = Activator.CreateInstance(type, true);
+                    foreach (var field in SerializedFields(type))
+                        field.SetValue(plainCopy, CopyValue(field.GetValue(value), map));
+                    return plainCopy;
+                default:
+                    return value;
             }
         }
     }
@@ -479,7 +490,9 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<int, float> floats = new();
+        private Dictionary<int, float> floats = new();
+
+        internal Material Instance() => new() { name = name + " (Instance)", floats = new(floats) };
 
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
 
@@ -489,11 +502,25 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled = true;
-        public Material[] materials = new Material[0];
+        [SerializeField] private Material[] assigned = new Material[0];
+        private bool instanced;
 
+        /// <summary>The first read hands the renderer its own instances of the materials assigned to it.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!instanced)
+                    (assigned, instanced) = (assigned.Select(m => m?.Instance()).ToArray(), true);
+                return assigned;
+            }
+            set => (assigned, instanced) = (value, false);
+        }
+
+        /// <summary>The first material assigned, as the host reads it.</summary>
         public Material material
         {
-            get => materials[0];
+            get => assigned[0];
             set => materials = new[] { value };
         }
     }
@@ -732,12 +759,13 @@ namespace UnityEngine.AI
         }
     }
 
-    /// <summary>Moved by the frame step in a straight line toward its destination at its speed.</summary>
+    /// <summary>Moved by the frame step in a straight line toward its destination at its speed, unless it is stopped.</summary>
     public class NavMeshAgent : Behaviour
     {
         private Vector3 destination;
         private bool hasPath;
         public float speed = 3.5f;
+        public bool isStopped;
 
         public Vector3 velocity { get; private set; }
         public float remainingDistance { get; private set; }
@@ -767,7 +795,7 @@ namespace UnityEngine.AI
         internal void Move(float deltaTime)
         {
             var from = transform.position;
-            if (hasPath && enabled && deltaTime > 0)
+            if (hasPath && enabled && !isStopped && deltaTime > 0)
             {
                 var offset = destination - from;
                 var step = speed * deltaTime;

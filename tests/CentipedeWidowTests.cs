@@ -14,6 +14,7 @@ public class CentipedeWidowTests
     {
         NewLevel();
         Point(40, 0);
+        Point(-140, 0);
         var enemy = Enemy("Centipede", Vector3.zero);
         var centipede = enemy.AddComponent<Centipede>();
         centipede.CurrentState = Centipede.State.Despawn;
@@ -24,11 +25,14 @@ public class CentipedeWidowTests
         segment.bodyAttachedPoint = attachPoint.transform;
         segment.bodyPartPoint = segment.transform;
         segment.rotationSpeed = 5;
+        var other = UnityEngine.Object.Instantiate(enemy, new Vector3(-100, 0, 0), Quaternion.identity).GetComponent<Centipede>();
+        Spawn(other.gameObject, other.OnSpawn);
         Spawn(enemy, centipede.OnSpawn);
 
         Assert.InRange(RunUntil(() => centipede.CurrentState == Centipede.State.Roam, 5), 3.95f, 4.1f);
         Run(3);
         Assert.InRange(Yaw(centipede), 80, 100);
+        Assert.InRange(Yaw(other), 260, 280);
         Assert.True(Vector3.Distance(segment.transform.position, attachPoint.transform.position) < 0.15f);
         Assert.InRange(Yaw(segment), 70, Yaw(centipede));
         RunUntil(() => centipede.CurrentState == Centipede.State.Idle, 15);

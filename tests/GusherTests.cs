@@ -9,11 +9,21 @@ public class GusherTests
 {
     private static readonly int Overlay = Shader.PropertyToID("_ColorOverlayAmount");
 
+    private static Gusher SpawnGusher(bool terminator = false) => Spawned(GusherPrefab(terminator));
+
+    /// <summary>The host spawns a copy of the prefab at the origin.</summary>
+    private static Gusher Spawned(GameObject prefab)
+    {
+        var gusher = UnityEngine.Object.Instantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<Gusher>();
+        Spawn(gusher.gameObject, gusher.OnSpawn);
+        return gusher;
+    }
+
     /// <summary>
-    /// A spawned Gusher at the origin, with level points 15 m (to wander to) and 60 m away (to flee to). Its prefab
-    /// holds it in Despawn, as a pooled enemy waits before the host spawns it.
+    /// A Gusher's prefab, with level points 15 m (to wander to) and 60 m away (to flee to) from the origin. It holds
+    /// the Gusher in Despawn, as a pooled enemy waits before the host spawns it.
     /// </summary>
-    private static Gusher SpawnGusher(bool terminator = false)
+    private static GameObject GusherPrefab(bool terminator = false)
     {
         Point(terminator ? 10 : 15, 0);
         Point(60, 0);
@@ -36,8 +46,7 @@ public class GusherTests
         var renderer = enemy.AddComponent<MeshRenderer>();
         renderer.materials = new[] { new Material() };
         Set(gusher, "_MeshRenderer", new[] { renderer });
-        Spawn(enemy, gusher.OnSpawn);
-        return gusher;
+        return enemy;
     }
 
     private static float Speed(Gusher gusher) => gusher.Enemy.NavMeshAgent.Agent.speed;
@@ -164,12 +173,15 @@ public class GusherTests
     {
         NewLevel();
         Player("Local", new Vector3(5, 0, 5), local: true);
-        var gusher = SpawnGusher();
+        var prefab = GusherPrefab();
+        var gusher = Spawned(prefab);
+        var other = Spawned(prefab);
         var material = Get<MeshRenderer[]>(gusher, "_MeshRenderer")[0].materials[0];
 
         gusher.OnHurt();
         Run(Frame);
         Assert.True(material.GetFloat(Overlay) > 0.9f);
+        Assert.Equal(0f, Get<MeshRenderer[]>(other, "_MeshRenderer")[0].materials[0].GetFloat(Overlay));
         Run(0.5f);
         Assert.Equal(0f, material.GetFloat(Overlay));
 
@@ -222,6 +234,13 @@ public class GusherTests
         Run(8);
         gusher.Enemy.StateStunned.Set(1);
         Until(gusher, Gusher.State.Attack, 1.5f);
+
+        Until(gusher, Gusher.State.Flee, 6);
+        Run(0.1f);
+        var position = gusher.transform.position;
+        gusher.Enemy.StateStunned.Set(0.5f);
+        Run(0.4f);
+        Assert.Equal(position, gusher.transform.position);
     }
 
     [Fact]

@@ -29,7 +29,7 @@ internal static class Host
         PlayerController.instance = new PlayerController();
         CameraAim.Instance = new CameraAim();
         CameraZoom.Instance = new CameraZoom();
-        PostProcessing.Instance = new PostProcessing();
+        PostProcessing.Instance = new GameObject("PostProcessing").AddComponent<PostProcessing>();
         Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(400, 1, 400));
     }
 

@@ -324,6 +324,12 @@ public class VoodooTests
         Run(0.6f);
         Assert.Contains("EndRage", anim.animator2.triggers);
         Assert.False(voodoo._isRaging);
+
+        var second = SpawnVoodoo();
+        second._rageTimer = 1;
+        second.DoRageImpulse();
+        Run(0.2f);
+        Assert.Same(second.gameObject, PostProcessing.Instance.vignetteOverrideObject);
     }
 
     [Fact]

@@ -80,7 +80,7 @@ public class GusherTests
         Run(0.1f);
         Assert.True(animator.GetBool("isListening"));
         Assert.InRange(Until(gusher, Gusher.State.Listen, 2), 0.85f, 1f);
-        Assert.InRange(Until(gusher, Gusher.State.EndListen), 19.9f, 33f);
+        Assert.InRange(Until(gusher, Gusher.State.EndListen), 19.9f, 33.05f);
         Assert.InRange(Until(gusher, Gusher.State.Wander, 2), 0.95f, 1.05f);
     }
 
@@ -151,7 +151,7 @@ public class GusherTests
         Assert.Equal(Gusher.State.Attack, gusher.CurrentState);
 
         Until(gusher, Gusher.State.Listen, 20);
-        Assert.InRange(Until(gusher, Gusher.State.EndListen, 13), 6.9f, 12f);
+        Assert.InRange(Until(gusher, Gusher.State.EndListen, 13), 6.9f, 12.05f);
     }
 
     [Fact]

@@ -104,6 +104,18 @@ public class FogblowTests
         Assert.Equal(2f, fogblow.Enemy.NavMeshAgent.Agent.speed);
     }
 
+    [Fact]
+    public void AStunDuringFollowLeavesItRoamingAtSpeedTwo()
+    {
+        var fogblow = Roaming(new Vector3(0, 0, 5));
+        fogblow.OnVision();
+        Until(fogblow, Fogblow.State.Follow, 1);
+
+        fogblow.Enemy.StateStunned.Set(0.6f);
+        Until(fogblow, Fogblow.State.Roam, 1);
+        Assert.Equal(2f, fogblow.Enemy.NavMeshAgent.Agent.speed);
+    }
+
     [Theory]
     [InlineData(0.2f, "Attack")]
     [InlineData(7.5f, "Follow")]

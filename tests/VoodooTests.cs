@@ -201,6 +201,19 @@ public class VoodooTests
     }
 
     [Fact]
+    public void LookUnderWalksToACrawlerThatStoppedInFrontOfAStandingVoodoo()
+    {
+        NewLevel();
+        var player = Player("Local", new Vector3(10, 0, 0), local: true);
+        var voodoo = SpawnVoodoo();
+        Run(1);
+
+        player.isCrawling = true;
+        player.transform.position = voodoo.transform.position + new Vector3(0.9f, 0, 0);
+        RunUntil(() => voodoo.CurrentState == Voodoo.State.LookUnderIntro, 2);
+    }
+
+    [Fact]
     public void StunIsUndoneAndHurtKeepsHealthAt666()
     {
         NewLevel();

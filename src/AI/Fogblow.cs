@@ -413,6 +413,8 @@ internal class Fogblow : MonoBehaviour
         {
             _stateImpulse = false;
             _rigidbody.rb.useGravity = true;
+            // A stun can cut a chase short, so Follow's speed of 3 is reset here too.
+            _navMeshAgent.Agent.speed = 2f;
         }
         else
         {

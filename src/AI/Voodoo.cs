@@ -446,6 +446,8 @@ internal class Voodoo : MonoBehaviour
         {
             _navMeshAgent.Agent.SetDestination(transform.position);
             _navMeshAgent.Agent.Warp(transform.position);
+            // Walks at the Follow step's speed, as Follow may leave the agent standing at 0.
+            _navMeshAgent.Agent.speed = 2.5f;
             
             //Find Target
             _lookUnderPosition = _playerTarget.transform.position;

@@ -42,6 +42,7 @@ public class CentipedeWidowTests
         centipede.Enemy.StateStunned.Set(1);
         Run(Frame);
         Assert.Equal(Centipede.State.Stun, centipede.CurrentState);
+        RunUntil(() => centipede.CurrentState == Centipede.State.Roam, 1.5f);
     }
 
     [Fact]

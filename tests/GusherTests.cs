@@ -44,7 +44,7 @@ public class GusherTests
         listenPoint.transform.parent = enemy.transform;
         Set(gusher, "_listenPoint", listenPoint.transform);
         var renderer = enemy.AddComponent<MeshRenderer>();
-        renderer.materials = new[] { new Material() };
+        renderer.materials = new[] { new Material(), new Material() };
         Set(gusher, "_MeshRenderer", new[] { renderer });
         return enemy;
     }
@@ -176,7 +176,8 @@ public class GusherTests
         var prefab = GusherPrefab();
         var gusher = Spawned(prefab);
         var other = Spawned(prefab);
-        var material = Get<MeshRenderer[]>(gusher, "_MeshRenderer")[0].materials[0];
+        var materials = Get<MeshRenderer[]>(gusher, "_MeshRenderer")[0].materials;
+        var material = materials[0];
 
         gusher.OnHurt();
         Run(Frame);
@@ -184,6 +185,7 @@ public class GusherTests
         Assert.Equal(0f, Get<MeshRenderer[]>(other, "_MeshRenderer")[0].materials[0].GetFloat(Overlay));
         Run(0.5f);
         Assert.Equal(0f, material.GetFloat(Overlay));
+        Assert.Equal(0f, materials[1].GetFloat(Overlay));
 
         Until(gusher, Gusher.State.Listen);
         gusher.OnHurt();

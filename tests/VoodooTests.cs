@@ -186,6 +186,9 @@ public class VoodooTests
         RunUntil(() => voodoo.CurrentState == Voodoo.State.LookUnder, 2);
         Run(1.5f);
         Assert.Equal(Voodoo.State.LookUnder, voodoo.CurrentState);
+        voodoo._playerTarget = null;
+        Run(Frame);
+        Assert.Same(player, voodoo._playerTarget);
 
         player.transform.position = voodoo.transform.position + voodoo.transform.forward;
         RunUntil(() => voodoo.CurrentState == Voodoo.State.LookUnderAttack, 1);

@@ -29,7 +29,7 @@ internal class Centipede : MonoBehaviour
     private bool _hurtImpulse;
     private float hurtLerp;
     private int _hurtAmount;
-    internal bool _stateImpulse;
+    internal bool _stateImpulse = true;
 
 
     [Header("Animation")] [SerializeField] private AnimationCurve hurtCurve;
@@ -83,6 +83,7 @@ internal class Centipede : MonoBehaviour
                         StateSpawn();
                         break;
                     case State.Stun:
+                        UpdateState(State.Roam);
                         break;
                     case State.Roam:
                         StateRoam();
@@ -110,8 +111,8 @@ internal class Centipede : MonoBehaviour
             }
             else
             {
-                // While stunned, the state switch is skipped and the state is held at Stun. Stun
-                // has no handler here, so it stays there after the stun ends.
+                // While stunned, the state switch is skipped and the state is held at Stun. Once
+                // the stun ends, Stun goes back to Roam.
                 UpdateState(State.Stun);
             }
 
@@ -247,11 +248,15 @@ internal class Centipede : MonoBehaviour
 
                 if (hurtLerp >= 1)
                 {
-                    hurtLerp = 0;
-                    _hurtImpulse = false;
                     if (material != null)
                         material.SetFloat(_hurtAmount, 0f);
                 }
+            }
+
+            if (hurtLerp >= 1)
+            {
+                hurtLerp = 0;
+                _hurtImpulse = false;
             }
         }
     }
@@ -269,7 +274,7 @@ internal class Centipede : MonoBehaviour
         horizontalRotationSpring.damping = 1f;
         // Only yaw is kept, so the body turns to face its travel direction but never pitches.
         // Below the threshold, the last target direction is kept.
-        if (_navMeshAgent.AgentVelocity.normalized.magnitude > 0.1f)
+        if (_navMeshAgent.AgentVelocity.magnitude > 0.1f)
         {
             _horizontalRotationTarget = Quaternion.LookRotation(_navMeshAgent.AgentVelocity.normalized);
             _horizontalRotationTarget.eulerAngles = new Vector3(0f, _horizontalRotationTarget.eulerAngles.y, 0f);

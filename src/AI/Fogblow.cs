@@ -26,7 +26,7 @@ internal class Fogblow : MonoBehaviour
     private bool _hurtImpulse;
     private float hurtLerp;
     private int _hurtAmount;
-    internal bool _stateImpulse;
+    internal bool _stateImpulse = true;
 
     [Header("Animation")] [SerializeField] private AnimationCurve hurtCurve;
     [SerializeField] private SkinnedMeshRenderer[] _skinnedMeshRenderer;
@@ -505,11 +505,15 @@ internal class Fogblow : MonoBehaviour
 
                 if (hurtLerp >= 1)
                 {
-                    hurtLerp = 0;
-                    _hurtImpulse = false;
                     if (material != null)
                         material.SetFloat(_hurtAmount, 0f);
                 }
+            }
+
+            if (hurtLerp >= 1)
+            {
+                hurtLerp = 0;
+                _hurtImpulse = false;
             }
         }
     }
@@ -522,7 +526,7 @@ internal class Fogblow : MonoBehaviour
         // Notice. In other states it holds its last heading.
         if (CurrentState == State.Roam || CurrentState == State.Follow)
         {
-            if (_navMeshAgent.AgentVelocity.normalized.magnitude > 0.1f)
+            if (_navMeshAgent.AgentVelocity.magnitude > 0.1f)
             {
                 _horizontalRotationTarget = Quaternion.LookRotation(_navMeshAgent.AgentVelocity.normalized);
                 _horizontalRotationTarget.eulerAngles = new Vector3(0f, _horizontalRotationTarget.eulerAngles.y, 0f);

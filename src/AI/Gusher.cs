@@ -38,10 +38,10 @@ internal class Gusher : MonoBehaviour
 
     private float _spawnCool;
     /// <summary>
-    /// Set by UpdateState and cleared by each state's first pass. It marks the one frame where a
-    /// state sets its timers, speed and destination.
+    /// Set at first and by UpdateState, and cleared by each state's first pass. It marks the one
+    /// frame where a state sets its timers, speed and destination.
     /// </summary>
-    private bool _stateImpulse;
+    private bool _stateImpulse = true;
     internal bool _deathImpulse;
     internal bool _despawnImpulse;
     internal bool _roamImpulse;
@@ -730,7 +730,7 @@ internal class Gusher : MonoBehaviour
         {
             horizontalRotationSpring.speed = 8;
             horizontalRotationSpring.damping = 0.85f;
-            if (_navMeshAgent.AgentVelocity.normalized.magnitude > 0.1f)
+            if (_navMeshAgent.AgentVelocity.magnitude > 0.1f)
             {
                 _horizontalRotationTarget = Quaternion.LookRotation(_navMeshAgent.AgentVelocity.normalized);
                 _horizontalRotationTarget.eulerAngles = new Vector3(0, _horizontalRotationTarget.eulerAngles.y, 0);
@@ -753,16 +753,17 @@ internal class Gusher : MonoBehaviour
                 hurtMat.SetFloat(_hurtAmount, hurtCurve.Evaluate(hurtLerp));
             }
 
-            // Once the lerp reaches 1, only the first material is set to 0 before the lerp resets,
-            // so the rest keep the last curve value.
+            // Once the lerp reaches 1, every material is set to 0, and then the lerp resets.
             if (!(hurtLerp >= 1f)) continue;
-            hurtLerp = 0f;
-            _hurtImpulse = false;
             if (hurtMat != null)
             {
                 hurtMat.SetFloat(_hurtAmount, 0f);
             }
         }
+
+        if (!(hurtLerp >= 1f)) return;
+        hurtLerp = 0f;
+        _hurtImpulse = false;
     }
 
     #region Events

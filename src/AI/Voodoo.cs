@@ -53,7 +53,7 @@ internal class Voodoo : MonoBehaviour
     private float hurtLerp;
     private int _hurtAmount;
 
-    internal bool _stateImpulse;
+    internal bool _stateImpulse = true;
     internal bool _stepImpulse;
     internal bool _isLookingUnder;
     internal bool _lookUnderImpulse;
@@ -476,6 +476,9 @@ internal class Voodoo : MonoBehaviour
         }
         else
         {
+            if(_playerTarget == null)
+                return;
+
             _enemy.NavMeshAgent.SetDestination(_lookUnderPositionNavmesh);
             
             if (Vector3.Distance(transform.position, _lookUnderPositionNavmesh) < 0.8f)
@@ -533,6 +536,9 @@ internal class Voodoo : MonoBehaviour
             stateTimer -= Time.deltaTime;
             _enemy.Vision.StandOverride(0.25f);
             
+            if(_playerTarget == null)
+                return;
+
             // Attack only if the player is still crawling, within 1.2 units, and roughly in front
             // of the face. A dot product above 0.5 is about 60 degrees off the face direction at 1
             // unit away, and the allowed angle gets wider as the player gets closer.
@@ -569,9 +575,9 @@ internal class Voodoo : MonoBehaviour
             
             if (stateTimer <= 0)
             {
-                // After 3 seconds a disabled target ends the look-under. Otherwise the enemy keeps
-                // looking.
-                if (_playerTarget.isDisabled)
+                // After 3 seconds a disabled or missing target ends the look-under. Otherwise the
+                // enemy keeps looking.
+                if (_playerTarget == null || _playerTarget.isDisabled)
                     UpdateState(State.LookUnderStop);
                 else
                     UpdateState(State.LookUnder);
@@ -765,7 +771,7 @@ internal class Voodoo : MonoBehaviour
             horizontalRotationSpring.speed = 10;
             horizontalRotationSpring.damping = 1;
 
-            if (_navMeshAgent.AgentVelocity.normalized.magnitude > 0.1f)
+            if (_navMeshAgent.AgentVelocity.magnitude > 0.1f)
             {
                 // Between steps in Follow, the turn is frozen so leftover velocity does not spin
                 // the body.
@@ -813,16 +819,17 @@ internal class Voodoo : MonoBehaviour
                 if(mat != null)
                     mat.SetFloat(_hurtAmount, hurtCurve.Evaluate(hurtLerp));
                 
-                // The reset is inside the loop. When the flash ends, only the first material is
-                // set to 0, and the rest keep their last curve value.
                 if (hurtLerp >= 1)
                 {
-                    hurtLerp = 0;
-                    _hurtImpulse = false;
-                    
                     if(mat != null)
                         mat.SetFloat(_hurtAmount, 0f);
                 }
+            }
+
+            if (hurtLerp >= 1)
+            {
+                hurtLerp = 0;
+                _hurtImpulse = false;
             }
         }
     }
@@ -864,6 +871,7 @@ internal class Voodoo : MonoBehaviour
     {
         // This keeps health at 666 on every hit, so the enemy cannot be killed.
         _enemyHealth.healthCurrent = 666;
+        _hurtImpulse = true;
     }
 
     public void OnStun()

@@ -162,11 +162,11 @@ namespace ZenmeTia.AI
         
         /// <summary>
         /// Players are matched by playerName, so two players with the same name would both pass.
-        /// This throws if Controller has no target.
+        /// With no target, no client passes.
         /// </summary>
         private bool LocalPlayerCheck()
         {
-            return this.Controller._playerTarget.playerName == PlayerAvatar.instance.playerName;
+            return this.Controller._playerTarget != null && this.Controller._playerTarget.playerName == PlayerAvatar.instance.playerName;
         }
     }
 }

@@ -127,11 +127,13 @@ namespace ZenmeTia.AI
                 // Only the first grabbing player becomes the target.
                 string playerName = this.PhysGrabObject.playerGrabbing[0].playerAvatar.playerName;
                 this._targetCooldown = 8f;
+                // One roll goes to every client, so they all pick the same Voodoo.
+                int roll = Random.Range(0, int.MaxValue);
           
                 if ( GameManager.Multiplayer() )
-                    this.photonView.RPC("SetTargetPlayerRPC", RpcTarget.All, playerName);
+                    this.photonView.RPC("SetTargetPlayerRPC", RpcTarget.All, playerName, roll);
                 else
-                    this.SetTargetPlayerRPC(playerName);
+                    this.SetTargetPlayerRPC(playerName, roll);
             }
         }
         
@@ -146,7 +148,7 @@ namespace ZenmeTia.AI
         }
         
         [PunRPC]
-        public void SetTargetPlayerRPC(string name)
+        public void SetTargetPlayerRPC(string name, int roll)
         {
             foreach ( PlayerAvatar player in GameDirector.instance.PlayerList )
             {
@@ -169,9 +171,8 @@ namespace ZenmeTia.AI
                 
                 if ( this.voodooEnemies != null && this.voodooEnemies.Count > 0 )
                 {
-                    // Each client calls Random.Range on its own, so clients can pick different
-                    // Voodoos. Only the master's pick gets the rage timer.
-                    var random = Random.Range(0, this.voodooEnemies.Count);
+                    // Every client picks with the sender's roll. Only the master sets the rage timer.
+                    var random = roll % this.voodooEnemies.Count;
                     var chosenEnemyParent = this.voodooEnemies[random];
                     var voodooEnemy = chosenEnemyParent.EnableObject;
                     

@@ -147,16 +147,18 @@ namespace ZenmeTia.AI
                     {
                         if (m != null)
                             m.SetFloat(this._hurtAmount, this.hurtCurve.Evaluate(this.hurtLerp));
-                        // This reset sits inside the loop, so the first material resets hurtLerp
-                        // and the rest are set to 0.
                         if (this.hurtLerp >= 1f)
                         {
-                            this.hurtLerp = 0f;
-                            this._hurtImpulse = false;
                             if (m != null)
                                 m.SetFloat(this._hurtAmount, 0);
                         }
                 }
+
+                    if (this.hurtLerp >= 1f)
+                    {
+                        this.hurtLerp = 0f;
+                        this._hurtImpulse = false;
+                    }
             }
         }
         
@@ -167,7 +169,7 @@ namespace ZenmeTia.AI
 
             // A normalized vector has length 0 or 1, so this only checks whether the agent is
             // moving. When it stands still, the last heading is kept.
-            if ( this._navMeshAgent.AgentVelocity.normalized.magnitude > 0.1f )
+            if ( this._navMeshAgent.AgentVelocity.magnitude > 0.1f )
             {
                 this._horizontalRotationTarget = Quaternion.LookRotation(this._navMeshAgent.AgentVelocity.normalized);
                 // Pitch and roll are dropped so the body turns only around the vertical axis.

@@ -167,8 +167,8 @@ namespace ZenmeTia.AI
             this.horizontalRotationSpring.speed = 10f;
             this.horizontalRotationSpring.damping = 1f;
 
-            // A normalized vector has length 0 or 1, so this only checks whether the agent is
-            // moving. When it stands still, the last heading is kept.
+            // Below a speed of 0.1 the agent counts as standing still, and the last heading is
+            // kept.
             if ( this._navMeshAgent.AgentVelocity.magnitude > 0.1f )
             {
                 this._horizontalRotationTarget = Quaternion.LookRotation(this._navMeshAgent.AgentVelocity.normalized);

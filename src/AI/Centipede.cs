@@ -8,8 +8,8 @@ using Random = UnityEngine.Random;
 namespace ZenmeTia.AI;
 
 /// <summary>
-/// Master-side state machine for the centipede: Spawn waits 4 s, then it alternates Roam and Idle.
-/// The other states exist but have no behaviour here.
+/// Master-side state machine for the centipede: Spawn waits 4 s, then it alternates Roam and Idle,
+/// and a stun ends back in Roam. The other states exist but have no behaviour here.
 /// </summary>
 internal class Centipede : MonoBehaviour
 {
